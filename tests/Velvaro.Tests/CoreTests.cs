@@ -95,3 +95,13 @@ public class LineConverterTests
         Assert.Equal(new LineConverter.Result("hello world", 0, Lang.Other), LineConverter.Convert("hello world"));
     }
 }
+
+public class UpdaterTests
+{
+    [Fact]
+    public void Versions_compare_by_number_and_stop_at_a_suffix()
+    {
+        Assert.True(Updater.CompareVersions("1.2.10", "1.2.9") > 0);
+        Assert.Equal(0, Updater.CompareVersions("1.4-beta", "1.4.0"));
+    }
+}
