@@ -133,6 +133,12 @@ public class MacAppTests
     }
 
     [Fact]
+    public void A_word_corrected_by_hand_is_left_alone()
+    {
+        Assert.Contains("field: \"akuo \"", Run("app TextEdit;type akuu;key backspace;type o "));
+    }
+
+    [Fact]
     public void App_rules_and_switches_limit_the_fixes()
     {
         Assert.Contains("field: \"x akuo \"", Run("app Mail;type x ;click Per-app rules…/This app:  Mail/Never fix here;type akuo "));
