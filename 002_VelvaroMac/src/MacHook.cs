@@ -78,7 +78,7 @@ internal sealed class MacHook : IDisposable
             if (!EndsWord(key)) { _word.Add(key); return ev; }
             return OnWordEnd(ev, key.Vk, flags);
         }
-        return OnWordEnd(ev, ch == ' ' ? ' ' : ch == '\r' ? 0x0D : 0x09, flags);
+        return OnWordEnd(ev, ch == ' ' ? 0x20 : ch == '\r' ? 0x0D : 0x09, flags);
     }
 
     /// <summary>A key that types punctuation in both layouts ends the word.</summary>

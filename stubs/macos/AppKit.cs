@@ -42,7 +42,7 @@ public sealed class NSApplication : NSObject
     }
 }
 
-public enum NSStatusItemLength { Variable = -1, Square = -2 }
+public enum NSStatusItemLength { Variable = -1 }
 
 public sealed class NSStatusBar
 {
